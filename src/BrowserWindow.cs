@@ -137,7 +137,7 @@ public sealed class BrowserWindow : Window
         Add("Delete…", Delete);
         menu.Items.Add(new Separator());
         foreach (var action in ShareActions.For(Connection))
-            Add(action.Title, entry => ShareActions.Run(action.Id, new { root = (drive, entry.Path) }, App.Current.Tray));
+            Add(action.Title, entry => ShareActions.Run(action.Id, new[] { (drive, entry.Path) }, App.Current.Tray));
 
         void Add(string title, Action<RemoteEntry> run)
         {
@@ -169,7 +169,7 @@ public sealed class BrowserWindow : Window
     public static async Task Upload(Drive drive, string local, string path)
     {
         var name = Path.GetFileName(local);
-        var transfer = Transfers.Begin(name, drive.Connection.DisplayName, up: true, new FileInfo(local).Length);
+        var transfer = Transfers.Begin(name, drive.Connection.DisplayName, upload: true, new FileInfo(local).Length);
         try
         {
             await Engine.RunJob("operations/copyfile",
@@ -181,7 +181,7 @@ public sealed class BrowserWindow : Window
 
     private async Task Download(RemoteEntry entry, string local)
     {
-        var transfer = Transfers.Begin(entry.Name, Connection.DisplayName, up: false, entry.Size);
+        var transfer = Transfers.Begin(entry.Name, Connection.DisplayName, upload: false, entry.Size);
         try
         {
             await Engine.RunJob("operations/copyfile",

@@ -875,7 +875,7 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
         // afterwards.
         var (size, written) = Stamp(path);
         // Still being written by somebody: try again shortly.
-        try { using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) { } }
+        try { using (new FileStream(path, FileMode.Open, System.IO.FileAccess.Read, FileShare.Read)) { } }
         catch (IOException)
         {
             Queue(path, TimeSpan.FromSeconds(3));

@@ -191,7 +191,7 @@ public sealed class ImportWindow : Window
                 type = candidate.Backend,
                 parameters,
                 opt = new { nonInteractive = true, obscure = !candidate.AlreadyObscured, noObscure = candidate.AlreadyObscured },
-            }, timeout: 60);
+            }, timeoutSeconds: 60);
             // Runs after every create, whatever the backend.
             await Engine.SetAmazonBucketRegions();
 
@@ -203,7 +203,7 @@ public sealed class ImportWindow : Window
 
             // List the root, so a connection that can't be reached fails here
             // instead of later.
-            await Engine.Call("operations/list", new { fs = connection.Fs, remote = "", opt = new { noModTime = true, noMimeType = true } }, timeout: 45);
+            await Engine.Call("operations/list", new { fs = connection.Fs, remote = "", opt = new { noModTime = true, noMimeType = true } }, timeoutSeconds: 45);
 
             // Saved only after the remote opens, so a failure leaves nothing in the saved list.
             await App.Open(connection);

@@ -146,7 +146,7 @@ public sealed class MainWindow : Window
         AddItem(drive.Connection.Mounted ? "Disconnect" : "Connect", () => App.SetMounted(drive, !drive.Connection.Mounted));
         if (drive.Connection.Mounted) AddItem("Open in File Explorer", drive.ShowInExplorer);
         else AddItem("Browse Files", () => App.ShowBrowser(drive));
-        AddItem("Refresh", drive.Refresh);
+        AddItem("Refresh", () => drive.Refresh());
         return menu;
     }
 
@@ -433,7 +433,7 @@ public sealed class MainWindow : Window
         // Not awaited; the label shows "…" until the service answers or the 45 second call fails.
         LoadUsage(drive.Connection, used);
 
-        var refresh = UiHelpers.Action("Refresh from Server", drive.Refresh, false, false);
+        var refresh = UiHelpers.Action("Refresh from Server", () => drive.Refresh(), false, false);
         refresh.Margin = new(0);
         refresh.ToolTip = Localizer.Translate("Pick up files that were changed on another computer");
         var bottom = new DockPanel { LastChildFill = false, Children = { refresh } };

@@ -162,7 +162,7 @@ internal static class Native
     /// </summary>
     public static void ExposePlaceholders() => RtlSetProcessPlaceholderCompatibilityMode(2);
 
-    public static (FileAttributes Attributes, uint State)? State(string path)
+    public static (FileAttributes Attributes, uint Reason)? State(string path)
     {
         nint handle = FindFirstFileW(path, out var data);
         // INVALID_HANDLE_VALUE: the path doesn't exist or can't be read; callers get null rather

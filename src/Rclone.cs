@@ -201,8 +201,9 @@ public static class Engine
         string body;
         try
         {
+            // The engine reads the body as JSON only when the type is exactly application/json, without a charset.
             response = await Client.PostAsync(Base + "/" + method,
-                new StringContent(JsonSerializer.Serialize(parameters), Encoding.UTF8, "application/json"),
+                new StringContent(JsonSerializer.Serialize(parameters), new MediaTypeHeaderValue("application/json")),
                 timeout.Token);
             body = await response.Content.ReadAsStringAsync(timeout.Token);
         }

@@ -10,7 +10,7 @@ public sealed class RemoteEntry
     public string Path { get; init; } = "";
     public bool IsDir { get; init; }
     public long Size { get; init; }
-    public DateTimeOffset? Modified { get; init; }
+    public DateTimeOffset? Modified { get; set; }
     public string Glyph => IsDir ? "\uE8B7" : "\uE8A5";
     public string SizeText => IsDir ? "–" : UiHelpers.Bytes(Size);
     public string ModifiedText => Modified?.ToLocalTime().ToString("d MMM yyyy, HH:mm") ?? "–";

@@ -19,6 +19,10 @@ public sealed class Settings
     /// </summary>
     public static Settings Shared { get; } = Load();
 
+    // The tabs of the settings page, as TrayPanel opens them.
+    public const int General = 0;
+    public const int Features = 1;
+
     public int UploadLimitKiB { get; set; }
     public int DownloadLimitKiB { get; set; }
     public bool DetailedLogging { get; set; }

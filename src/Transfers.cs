@@ -61,7 +61,7 @@ public sealed class Transfer
         lastSample = now;
     }
 
-    public void Finish(Exception? error)
+    public void Finish(Exception? error = null)
     {
         // On success the bar shows complete even if the last Add fell short of Total.
         if (error == null) Bytes = Total;
@@ -84,9 +84,9 @@ public static class Transfers
     private const int Keep = 200;
     private static readonly List<Transfer> Items = new();
 
-    public static Transfer Begin(string name, string connection, bool isUpload, long total)
+    public static Transfer Begin(string name, string connection, bool upload, long total)
     {
-        var transfer = new Transfer(name, connection, isUpload, total);
+        var transfer = new Transfer(name, connection, upload, total);
         lock (Items)
         {
             Items.Insert(0, transfer);
@@ -145,7 +145,7 @@ public sealed class TransfersPage : DockPanel
         {
             var title = UiHelpers.Text("No transfers yet", 16, bold: true);
             title.HorizontalAlignment = HorizontalAlignment.Center;
-            var hint = UiHelpers.Text("Uploads and downloads appear here while they run.", 13, dim: true);
+            var hint = UiHelpers.Text("Uploads and downloads appear here while they run.", 13, muted: true);
             hint.HorizontalAlignment = HorizontalAlignment.Center;
             list.Children.Add(UiHelpers.Spaced(title, 70));
             list.Children.Add(UiHelpers.Spaced(hint, 6));
@@ -167,7 +167,7 @@ public sealed class TransfersPage : DockPanel
             body.Children.Add(UiHelpers.Spaced(new ProgressBar { Maximum = transfer.Total,
                 Value = Math.Min(transfer.Bytes, transfer.Total), Height = 4 }, 4));
         }
-        body.Children.Add(UiHelpers.Spaced(UiHelpers.Text(Detail(transfer), 12, dim: true, wrap: true), 3));
+        body.Children.Add(UiHelpers.Spaced(UiHelpers.Text(Detail(transfer), 12, muted: true, wrap: true), 3));
 
         var line = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
         line.Children.Add(icon);

@@ -144,7 +144,7 @@ public sealed class TrayPanel : Window
 				Margin = new Thickness(16),
 				Children =
 				{
-					UiHelpers.Text("No connections yet", 13, strong: true),
+					UiHelpers.Text("No connections yet", 13, bold: true),
 					UiHelpers.Spaced(UiHelpers.Text("Add a server or cloud service and it appears in File Explorer's sidebar.", 12, muted: true, wrap: true), 4),
 				},
 			});
@@ -177,7 +177,7 @@ public sealed class TrayPanel : Window
 		root.Children.Add(new StackPanel
 		{
 			Margin = new Thickness(6),
-			Children = { Item("Add Connection…", () => App.ShowMain(add: true)) },
+			Children = { Item("Add Connection…", () => App.ShowMain(adding: true)) },
 		});
 
 		// This relies on the panel added just above being the last child. Anything added to root
@@ -377,7 +377,7 @@ public sealed class TrayPanel : Window
 		{
 			Tile("\uE838", "Open", "Open in File Explorer", () => { Hide(); drive.ShowInExplorer(); });
 			Tile("\uE8FD", "Browse", "Browse Files", () => { Hide(); App.ShowBrowser(drive); });
-			Tile("\uE72C", "Refresh", "Refresh from Server", drive.Refresh);
+			Tile("\uE72C", "Refresh", "Refresh from Server", () => drive.Refresh());
 			// Spelled out where it is obvious, so it does not sound like a way to remove the
 			// connection.
 			Tile("\uE8CD", "Disconnect", "Takes the folder out of File Explorer and stops checking the server. The connection and downloaded files are kept.", () => { App.SetMounted(drive, false); expanded = null; Build(); });

@@ -1,0 +1,35 @@
+using System.Net.Http;
+using Xunit;
+
+namespace Torvorix.Tests;
+
+public class EngineTests
+{
+    [Fact]
+    public async Task StartsListsFailsTidilyAndStops()
+    {
+        Engine.Stop();
+        await Engine.Start();
+        var folder = Setup.Folder("listed");
+        File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+        File.WriteAllText(Path.Combine(folder, "b.txt"), "bb");
+
+        await Engine.Call("config/create", new { name = "files", type = "local", parameters = new { }, opt = new { nonInteractive = true } });
+        var listed = Setup.List(await Engine.Call("operations/list", new { fs = "files:" + folder, remote = "" }));
+        Assert.Equal(["a.txt", "b.txt"], listed.Select(e => e.GetProperty("Name").GetString()).Order());
+
+        // What comes before the engine's "NewFs: " is taken off what the user is shown.
+        var failure = await Assert.ThrowsAsync<EngineException>(() => Engine.Call("operations/list", new { fs = "nowhere:", remote = "" }));
+        Assert.Equal("didn't find section in config file", failure.Message);
+
+        Engine.Stop();
+        // The process is gone once nothing answers on its address any more.
+        for (var tries = 0; ; tries++)
+        {
+            try { await Engine.Call("rc/noop", new { }, 2); }
+            catch (HttpRequestException) { break; }
+            Assert.True(tries < 50, "the engine still answers after Stop");
+            await Task.Delay(100);
+        }
+    }
+}
