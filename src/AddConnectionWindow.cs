@@ -455,7 +455,7 @@ public sealed class AddConnectionWindow : Window
             var fields = new List<UIElement>();
             // The name box is added to the last page only when no step on any page of the guide
             // already shows it.
-            if (last && !steps.Any(st => st.Field == "name"))
+            if (last && !guide.Steps.Any(st => st.Field == "name"))
                 fields.Add(UiHelpers.Field("Name", true, "How this connection is labelled in File Explorer.", nameView));
             foreach (var step in steps)
             {

@@ -208,8 +208,8 @@ public sealed class BrowserWindow : Window
         table.ItemsSource = null;
         try
         {
-            // The list is requested with recurse set to true.
-            var result = await Engine.Call("operations/list", new { fs = Connection.Fs, remote = wanted, opt = new { recurse = true } });
+            // Only the folder itself is listed, not what lies in its subfolders.
+            var result = await Engine.Call("operations/list", new { fs = Connection.Fs, remote = wanted });
             if (load != loads) return;
             entries = result.GetProperty("list").EnumerateArray().Select(item =>
             {

@@ -511,9 +511,9 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
     private async Task RefreshWholeBucket()
     {
         var watch = DateTime.UtcNow;
-        // One recursive, files-only call with ListR, allowed up to 900 s because a large bucket
-        // can be slow to list.
-        var result = await Engine.Call("operations/list", new { fs = Connection.Fs, remote = "", opt = new { recurse = true, filesOnly = true }, _config = new { UseListR = true } }, timeoutSeconds: 900);
+        // One recursive call with ListR, folders included, allowed up to 900 s because a large
+        // bucket can be slow to list.
+        var result = await Engine.Call("operations/list", new { fs = Connection.Fs, remote = "", opt = new { recurse = true }, _config = new { UseListR = true } }, timeoutSeconds: 900);
         // The root entry is seeded so the walk below always has somewhere to start, even for an
         // empty bucket.
         var byFolder = new Dictionary<string, List<JsonElement>>(StringComparer.Ordinal) { [""] = [] };
@@ -644,7 +644,7 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
             }
             else
             {
-                var result = await Engine.Call("operations/list", new { fs = Connection.Fs, remote, opt = new { filesOnly = true, recurse = true } });
+                var result = await Engine.Call("operations/list", new { fs = Connection.Fs, remote, opt = new { dirsOnly = true } });
                 items = result.GetProperty("list");
             }
 
@@ -733,7 +733,7 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
         try
         {
             // Any listing answer counts as reachable. A failure puts its message in Problem.
-            await Engine.Call("operations/list", new { fs = Connection.Fs, remote = "", opt = new { filesOnly = true, recurse = true } });
+            await Engine.Call("operations/list", new { fs = Connection.Fs, remote = "", opt = new { noModTime = true, noMimeType = true } });
             Problem = null;
         }
         catch (Exception ex) { Problem = ex.Message; }
@@ -1067,7 +1067,7 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
             var old = slash < 0 ? from : from[(slash + 1)..];
             try
             {
-                var siblings = await Engine.Call("operations/list", new { fs = Connection.Fs, remote = parent, opt = new { filesOnly = true, recurse = true } });
+                var siblings = await Engine.Call("operations/list", new { fs = Connection.Fs, remote = parent, opt = new { dirsOnly = true } });
                 if (!siblings.GetProperty("list").EnumerateArray().Any(e => e.GetProperty("Name").GetString() == old))
                     return;
             }

@@ -267,7 +267,7 @@ public static class Engine
         // Format is upload:download, e.g. 512 and 0 give "512K:off".
         string value = up == 0 && down == 0 ? "off" : Rate(up) + ":" + Rate(down);
         // Fire and forget: a failed limit call is neither awaited nor reported.
-        _ = Call("core/bwlimit", new { bwlimit = value });
+        _ = Call("core/bwlimit", new { rate = value });
     }
 
     /// <summary>A byte range of a remote file, streamed</summary>

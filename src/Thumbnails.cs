@@ -161,9 +161,10 @@ internal static class Thumbnails
         var corrections = new TransformGroup();
         corrections.Children.Add(new ScaleTransform(scale, scale));
         (int turn, bool mirrored) = Orientation(frame);
-        // The mirror comes before the turn, because the group applies its children in order.
-        if (mirrored) corrections.Children.Add(new ScaleTransform(-1, 1));
+        // The turn comes before the mirror, as the table pairs them, because the group applies its
+        // children in order.
         if (turn != 0) corrections.Children.Add(new RotateTransform(turn));
+        if (mirrored) corrections.Children.Add(new ScaleTransform(-1, 1));
 
         // Bgra32 matches the 32-bit top-down DIB that Bitmap copies into, four bytes per pixel.
         var source = new FormatConvertedBitmap(new TransformedBitmap(frame, corrections), PixelFormats.Bgra32,

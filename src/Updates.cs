@@ -22,9 +22,11 @@ public static class Updates
         var feed = JsonDocument.Parse(await Client.GetStringAsync(Licence.Site + "/updates/windows.json", cancel.Token)).RootElement;
         var newest = new Release(feed.GetProperty("version").GetString()!, feed.GetProperty("url").GetString()!,
             feed.GetProperty("sha256").GetString()!);
-        Available = System.Version.Parse(newest.Version) > System.Version.Parse(App.Version) ? newest : null;
+        Available = Newer(newest.Version) ? newest : null;
         return Available;
     }
+
+    private static bool Newer(string version) => System.Version.Parse(version) > System.Version.Parse(App.Version);
 
     /// <summary>Checks, and only logs a check that fails.</summary>
     public static async Task CheckQuietly()
@@ -52,7 +54,7 @@ public static class Updates
                 done += read;
                 progress(total > 0
                     ? Localizer.Translate("Downloading Torvorix {0}… {1}%", release.Version, done * 100 / total)
-                    : Localizer.Translate("Downloading Torvorix {0}… {1}", release.Version, UiHelpers.Bytes(done)));
+                    : Localizer.Translate("Downloading Torvorix {0}…", release.Version));
             }
         }
         await using (var written = File.OpenRead(installer))

@@ -37,11 +37,17 @@ internal static class Setup
     {
         await Engine();
         var root = Folder("remote");
-        var connection = new Connection { Id = Connection.NewIdentifier(), DisplayName = name, Backend = "local", RootPath = root.TrimStart('/') };
+        var connection = new Connection { Id = Connection.NewIdentifier(), DisplayName = name, Backend = "local", RootPath = root };
         await Torvorix.Engine.Call("config/create", new { name = connection.Id, type = "local", parameters = new { }, opt = new { nonInteractive = true } });
-        // The root path is relative to the remote, which for the local backend is the file system's root.
-        connection.RootPath = "/" + connection.RootPath;
         return (connection, root);
+    }
+
+    /// <summary>Waits up to the given time for something to come true.</summary>
+    public static async Task<bool> Eventually(Func<Task<bool>> check, int seconds = 30)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(200))
+            if (await check()) return true;
+        return await check();
     }
 
     public static JsonElement[] List(JsonElement result) => result.GetProperty("list").EnumerateArray().ToArray();
