@@ -32,4 +32,17 @@ public class EngineTests
             await Task.Delay(100);
         }
     }
+
+    [Fact]
+    public async Task AFreeLicenceClearsALimitLeftInTheEngine()
+    {
+        await Setup.Engine();
+        await Engine.Call("core/bwlimit", new { rate = "1M" });
+        Settings.Shared.UploadLimitKiB = 512;
+
+        Engine.ApplyLimits();
+
+        Assert.True(await Setup.Eventually(async () =>
+            (await Engine.Call("core/bwlimit", new { })).GetProperty("rate").GetString() == "off", 10));
+    }
 }
