@@ -8,7 +8,20 @@ public class EngineTests
     [Fact]
     public async Task StartsListsFailsTidilyAndStops()
     {
+        // The process is gone once nothing answers on its address any more.
+        static async Task Gone()
+        {
+            for (var tries = 0; ; tries++)
+            {
+                try { await Engine.Call("rc/noop", new { }, 2); }
+                catch (HttpRequestException) { return; }
+                Assert.True(tries < 50, "the engine still answers after Stop");
+                await Task.Delay(100);
+            }
+        }
+        // One left by another test is stopped first, so this start is the test's own.
         Engine.Stop();
+        await Gone();
         await Engine.Start();
         var folder = Setup.Folder("listed");
         File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
@@ -23,14 +36,7 @@ public class EngineTests
         Assert.Equal("didn't find section in config file", failure.Message);
 
         Engine.Stop();
-        // The process is gone once nothing answers on its address any more.
-        for (var tries = 0; ; tries++)
-        {
-            try { await Engine.Call("rc/noop", new { }, 2); }
-            catch (HttpRequestException) { break; }
-            Assert.True(tries < 50, "the engine still answers after Stop");
-            await Task.Delay(100);
-        }
+        await Gone();
     }
 
     [Fact]

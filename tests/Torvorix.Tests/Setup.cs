@@ -20,6 +20,8 @@ internal static class Setup
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         // Debian's rclone refuses every S3 call while this is set.
         Environment.SetEnvironmentVariable("AWS_CA_BUNDLE", null);
+        // The engine the tests started ends with them.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Torvorix.Engine.Stop();
     }
 
     /// <summary>The engine, started through the program's own code unless it already answers.</summary>
