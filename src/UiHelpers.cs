@@ -100,7 +100,7 @@ public static class UiHelpers
     public static StackPanel Group(string title, params UIElement[] children)
     {
         var group = new StackPanel { Margin = new Thickness(0, 0, 0, 16) };
-        if (title != "") group.Children.Add(Text(title, 14, bold: true).Spaced(0));
+        if (title != "") group.Children.Add(Text(title, 14, bold: true));
         var card = Card(children);
         if (title != "") card.Margin = new Thickness(0, 8, 0, 0);
         group.Children.Add(card);
