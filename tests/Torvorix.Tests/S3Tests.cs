@@ -13,16 +13,21 @@ public class S3Tests
     public const string Bucket = "torvorix-events", Region = "eu-west-1";
     private static readonly HttpClient Http = new();
 
-    /// <summary>An Amazon S3 remote in the engine with its bucket made, and a connection rooted at the bucket.</summary>
-    public static async Task<Connection> AmazonConnection()
+    /// <summary>An Amazon S3 remote in the engine with made-up keys; its name.</summary>
+    public static async Task<string> AmazonRemote(string region, Dictionary<string, string>? extra = null)
     {
         await Setup.Engine();
         var id = Connection.NewIdentifier();
-        await Engine.Call("config/create", new
-        {
-            name = id, type = "s3", opt = new { nonInteractive = true },
-            parameters = new Dictionary<string, string> { ["provider"] = "AWS", ["access_key_id"] = "AKIDEXAMPLE", ["secret_access_key"] = "secret", ["region"] = Region },
-        });
+        var parameters = new Dictionary<string, string> { ["provider"] = "AWS", ["access_key_id"] = "AKIDEXAMPLE", ["secret_access_key"] = "secret", ["region"] = region };
+        foreach (var (key, value) in extra ?? []) parameters[key] = value;
+        await Engine.Call("config/create", new { name = id, type = "s3", parameters, opt = new { nonInteractive = true } });
+        return id;
+    }
+
+    /// <summary>An Amazon S3 remote in the engine with its bucket made, and a connection rooted at the bucket.</summary>
+    public static async Task<Connection> AmazonConnection()
+    {
+        var id = await AmazonRemote(Region);
         await Engine.SetAmazonBucketRegions();
         await Engine.Call("operations/mkdir", new { fs = id + ":" + Bucket, remote = "" });
         return new Connection { Id = id, DisplayName = "Events", PresetId = "s3", Backend = "s3", RootPath = Bucket };
@@ -98,17 +103,8 @@ public class S3Tests
     [Fact]
     public async Task BucketRegionsAreWrittenOnlyWhereTheUserChoseNoEndpoint()
     {
-        await Setup.Engine();
-        async Task<string> Remote(Dictionary<string, string> extra)
-        {
-            var id = Connection.NewIdentifier();
-            var parameters = new Dictionary<string, string> { ["provider"] = "AWS", ["access_key_id"] = "AKIDEXAMPLE", ["secret_access_key"] = "secret", ["region"] = "eu-west-3" };
-            foreach (var (key, value) in extra) parameters[key] = value;
-            await Engine.Call("config/create", new { name = id, type = "s3", parameters, opt = new { nonInteractive = true } });
-            return id;
-        }
-        var plain = await Remote([]);
-        var own = await Remote(new() { ["endpoint"] = "https://storage.example.com" });
+        var plain = await AmazonRemote("eu-west-3");
+        var own = await AmazonRemote("eu-west-3", new() { ["endpoint"] = "https://storage.example.com" });
 
         await Engine.SetAmazonBucketRegions();
 

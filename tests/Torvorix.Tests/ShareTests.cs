@@ -8,18 +8,8 @@ public class ShareTests
         new(new Connection { Id = id, DisplayName = "Share " + backend, Backend = backend, RootPath = root, PresetId = preset });
 
     /// <summary>An Amazon S3 remote in the engine with made-up keys, and a drive on it.</summary>
-    private static async Task<Drive> AmazonDrive(string root, Dictionary<string, string>? extra = null)
-    {
-        await Setup.Engine();
-        var id = Connection.NewIdentifier();
-        var parameters = new Dictionary<string, string>
-        {
-            ["provider"] = "AWS", ["access_key_id"] = "AKIDEXAMPLE", ["secret_access_key"] = "secret", ["region"] = "eu-west-2",
-        };
-        foreach (var (key, value) in extra ?? []) parameters[key] = value;
-        await Engine.Call("config/create", new { name = id, type = "s3", parameters, opt = new { nonInteractive = true } });
-        return Drive("s3", root, "s3", id);
-    }
+    private static async Task<Drive> AmazonDrive(string root, Dictionary<string, string>? extra = null) =>
+        Drive("s3", root, "s3", await S3Tests.AmazonRemote("eu-west-2", extra));
 
     [Fact]
     public void EachKindOfServiceGetsItsOwnMenu()
