@@ -20,9 +20,11 @@ public static class AppPaths
 
     private static string Name => Profile == "" ? "Torvorix" : "Torvorix-" + Profile;
 
+    private static readonly Lazy<string> DataFolder = new(() => Directory.CreateDirectory(Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Name)).FullName);
+
     /// <summary>The per-user data folder, made when first asked for.</summary>
-    public static string Data => Directory.CreateDirectory(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Name)).FullName;
+    public static string Data => DataFolder.Value;
 
     /// <summary>The folder the drive folders are made in.</summary>
     public static string Drives => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Name);
