@@ -1324,13 +1324,23 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
         var folder = Path.GetDirectoryName(relative)?.Replace('\\', '/') ?? "";
         AppPaths.Write(relative + " changed on the server too, keeping both");
         Status = Localizer.Translate("{0} changed in both places. Keeping both.", name);
-        await Engine.RunJob("operations/copyfile", new Dictionary<string, object>
+        var transfer = Transfers.Begin(copy, Connection.DisplayName, upload: true, new FileInfo(path).Length);
+        try
         {
-            ["srcFs"] = Path.GetDirectoryName(path)!,
-            ["srcRemote"] = name,
-            ["dstFs"] = Connection.Fs,
-            ["dstRemote"] = folder == "" ? copy : folder + "/" + copy,
-        }, Transfers.Begin(copy, Connection.DisplayName, upload: true, new FileInfo(path).Length));
+            await Engine.RunJob("operations/copyfile", new Dictionary<string, object>
+            {
+                ["srcFs"] = Path.GetDirectoryName(path)!,
+                ["srcRemote"] = name,
+                ["dstFs"] = Connection.Fs,
+                ["dstRemote"] = folder == "" ? copy : folder + "/" + copy,
+            }, transfer);
+            transfer.Finish(null);
+        }
+        catch (Exception ex)
+        {
+            transfer.Finish(ex);
+            throw;
+        }
         // The local copy takes on the server's version again.
         var info = await Engine.Call("operations/stat", new { fs = Connection.Fs, remote = relative });
         var item = info.GetProperty("item");
