@@ -90,7 +90,9 @@ public static class UiHelpers
     public static StackPanel Field(string label, bool required, string help, UIElement control)
     {
         var field = new StackPanel();
-        field.Children.Add(Text(Localizer.Translate(label) + (required ? " *" : ""), 13, bold: true));
+        var heading = Text(label, 13, bold: true);
+        if (required) heading.Text += " *";
+        field.Children.Add(heading);
         field.Children.Add(Spaced(new ContentControl { Content = control, Focusable = false }, 6));
         if (help != "") field.Children.Add(Spaced(Text(help, 12, muted: true, wrap: true), 4));
         return field;
