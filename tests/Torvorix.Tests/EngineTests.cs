@@ -9,16 +9,11 @@ public class EngineTests
     public async Task StartsListsFailsTidilyAndStops()
     {
         // The process is gone once nothing answers on its address any more.
-        static async Task Gone()
+        static async Task Gone() => Assert.True(await Setup.Eventually(async () =>
         {
-            for (var tries = 0; ; tries++)
-            {
-                try { await Engine.Call("rc/noop", new { }, 2); }
-                catch (HttpRequestException) { return; }
-                Assert.True(tries < 50, "the engine still answers after Stop");
-                await Task.Delay(100);
-            }
-        }
+            try { await Engine.Call("rc/noop", new { }, 2); return false; }
+            catch (HttpRequestException) { return true; }
+        }, 5), "the engine still answers after Stop");
         // One left by another test is stopped first, so this start is the test's own.
         Engine.Stop();
         await Gone();
