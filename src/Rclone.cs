@@ -175,8 +175,9 @@ public static class Engine
 
     public static void Stop()
     {
-        // Kill is asynchronous; a Restart immediately after can race the old process for the port.
-        if (process is { HasExited: false }) process.Kill();
+        // Kill is asynchronous, so the process is waited for; a Restart right after reuses its port.
+        if (process is { HasExited: false }) { process.Kill(); process.WaitForExit(); }
+        process?.Dispose();
         process = null;
     }
 
@@ -282,7 +283,10 @@ public static class Engine
         request.Headers.Range = new RangeHeaderValue(offset, offset + length - 1);
         var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
         if (!response.IsSuccessStatusCode)
+        {
+            response.Dispose();
             throw new EngineException(Localizer.Translate("The server answered {0}.", (int)response.StatusCode));
+        }
         return await response.Content.ReadAsStreamAsync();
     }
 

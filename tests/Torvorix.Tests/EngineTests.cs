@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http;
 using Xunit;
 
@@ -30,7 +31,10 @@ public class EngineTests
         var failure = await Assert.ThrowsAsync<EngineException>(() => Engine.Call("operations/list", new { fs = "nowhere:", remote = "" }));
         Assert.Equal("didn't find section in config file", failure.Message);
 
+        // Stop returns once the process has ended, so a Restart can take its port at once.
+        var pid = (await Engine.Call("core/pid", new { })).GetProperty("pid").GetInt32();
         Engine.Stop();
+        Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
         await Gone();
     }
 
