@@ -10,6 +10,9 @@ namespace Torvorix;
 public partial class App : Application
 {
     private readonly List<Drive> drives = [];
+    // Saved connections that failed to open at launch: never listed, but still saved, so they are
+    // tried again at the next launch.
+    private readonly List<Connection> unopened = [];
     private static readonly string InstanceName = @"Local\Torvorix.Windows" + AppPaths.Profile;
 
     // 15700: the process is not packaged.
@@ -160,6 +163,7 @@ public partial class App : Application
             }
             catch (Exception error) // not worth dying over one remote
             {
+                unopened.Add(connection);
                 AppPaths.Write($"could not open {connection.Id}: {error.Message}");
             }
         }
@@ -289,7 +293,7 @@ public partial class App : Application
 
     public void SaveConnections()
     {
-        AppPaths.Save(drives.Select(d => d.Connection));
+        AppPaths.Save(drives.Select(d => d.Connection).Concat(unopened));
         DrivesChanged?.Invoke();
     }
 
