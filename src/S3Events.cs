@@ -88,7 +88,11 @@ internal static class S3Events
                 // The wait goes back to 30 seconds once setup succeeds, so a later failure starts
                 // the backoff from the beginning.
                 wait = TimeSpan.FromSeconds(30);
-                await Task.WhenAll(queues.Select(q => Poll(q.region, q.url, drive, aws, stop)));
+                // The first region to fail stops the others, so the drive goes into the backoff and
+                // every region is set up again.
+                using var polling = CancellationTokenSource.CreateLinkedTokenSource(stop);
+                try { await await Task.WhenAny(queues.Select(q => Poll(q.region, q.url, drive, aws, polling.Token))); }
+                finally { polling.Cancel(); }
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
             catch (Exception ex)
@@ -268,8 +272,9 @@ internal static class S3Events
                 await aws.DeleteRule(name, region);
                 string? url = null;
                 try { url = await aws.SqsQueueUrl(name, region); }
-                // A region can have been left with rules but no queue.
-                catch (AwsException) { }
+                // A region can have been left with rules but no queue; any other failure leaves the
+                // region for next time.
+                catch (AwsException e) when (e.Code == "QueueDoesNotExist") { }
                 if (url != null) await aws.DeleteQueue(url, region);
             }
             catch (Exception e) { left.Add(region); AppPaths.Write($"couldn't remove the AWS rule for {connection.Id} in {region}: {e.Message}"); }

@@ -34,11 +34,11 @@ public class S3Tests
     }
 
     /// <summary>A request the way the tests arrange things; the server routes it by its credential scope.</summary>
-    private static async Task<HttpResponseMessage> Aws(HttpMethod method, string url, string service, string body, string? target = null)
+    private static async Task<HttpResponseMessage> Aws(HttpMethod method, string url, string service, string body, string? target = null, string region = Region)
     {
         var request = new HttpRequestMessage(method, url) { Content = new StringContent(body, Encoding.UTF8, "application/xml") };
         request.Headers.TryAddWithoutValidation("Authorization",
-            $"AWS4-HMAC-SHA256 Credential=AKIDEXAMPLE/20260101/{Region}/{service}/aws4_request, SignedHeaders=host, Signature=0");
+            $"AWS4-HMAC-SHA256 Credential=AKIDEXAMPLE/20260101/{region}/{service}/aws4_request, SignedHeaders=host, Signature=0");
         if (target != null)
         {
             request.Headers.Add("X-Amz-Target", target);
@@ -56,15 +56,18 @@ public class S3Tests
             + int.Parse(attributes.GetProperty("ApproximateNumberOfMessagesNotVisible").GetString()!);
     }
 
+    /// <summary>AWS answers for a bucket without notifications with an empty NotificationConfiguration;
+    /// moto does so only once the bucket has a configuration, and it keeps an EventBridge one
+    /// without listing it.</summary>
+    private static async Task Notifications(string host, string bucket, string region = Region) =>
+        (await Aws(HttpMethod.Put, $"https://{host}/{bucket}?notification", "s3",
+            "<NotificationConfiguration><EventBridgeConfiguration/></NotificationConfiguration>", region: region)).EnsureSuccessStatusCode();
+
     [Fact]
     public async Task ChangesInTheBucketReachTheDriveAndTheSetupIsTakenAwayAgain()
     {
         var connection = await AmazonConnection();
-        // AWS answers for a bucket without notifications with an empty NotificationConfiguration;
-        // moto does so only once the bucket has a configuration, and it keeps an EventBridge one
-        // without listing it.
-        (await Aws(HttpMethod.Put, $"https://s3.{Region}.amazonaws.com/{Bucket}?notification", "s3",
-            "<NotificationConfiguration><EventBridgeConfiguration/></NotificationConfiguration>")).EnsureSuccessStatusCode();
+        await Notifications($"s3.{Region}.amazonaws.com", Bucket);
         var drive = new Drive(connection);
         Settings.Shared.InstantS3Changes = true;
         try
@@ -97,6 +100,38 @@ public class S3Tests
         {
             Settings.Shared.InstantS3Changes = false;
             S3Events.Update([]);
+        }
+    }
+
+    [Fact]
+    public async Task OneRegionFailingSendsTheWholeDriveBackToSetUp()
+    {
+        // Every bucket of the account, one here and one in us-east-1.
+        var connection = await AmazonConnection();
+        connection.RootPath = "";
+        await Notifications($"s3.{Region}.amazonaws.com", Bucket);
+        (await Aws(HttpMethod.Put, "https://s3.amazonaws.com/torvorix-east", "s3", "", region: "us-east-1")).EnsureSuccessStatusCode();
+        await Notifications("s3.amazonaws.com", "torvorix-east", "us-east-1");
+        Settings.Shared.InstantS3Changes = true;
+        try
+        {
+            S3Events.Update([new Drive(connection)]);
+            Assert.True(await Setup.Eventually(() => Task.FromResult(S3Events.Alive(connection.Id)
+                && Settings.Shared.S3EventsRegions.GetValueOrDefault(connection.Id)?.Length == 2), 60));
+
+            // The queue in one region goes away while the other still answers.
+            var aws = new AwsClient("AKIDEXAMPLE", "secret", null);
+            var east = await aws.SqsQueueUrl($"torvorix-{Settings.Shared.S3EventsDevice}-{connection.Id}", "us-east-1");
+            await aws.DeleteQueue(east, "us-east-1");
+
+            Assert.True(await Setup.Eventually(() => Task.FromResult(!S3Events.Alive(connection.Id)), 60),
+                "the drive still counts as listened to");
+        }
+        finally
+        {
+            Settings.Shared.InstantS3Changes = false;
+            S3Events.Update([]);
+            await S3Events.Remove(connection);
         }
     }
 
