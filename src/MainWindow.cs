@@ -124,10 +124,12 @@ public sealed class MainWindow : Window
         var texts = new StackPanel { Children = { UiHelpers.Text(drive.Connection.DisplayName, 13, false, false, false), details } };
         var row = new DockPanel { Margin = new(2, 3, 2, 3), Children = { icon, texts } };
         // Drive events may arrive off the UI thread, so the dot is updated through the dispatcher.
-        // The handler stays attached to the drive after the row is rebuilt.
-        drive.PropertyChanged += (_, _) => Dispatcher.Invoke(() => dot.Background = UiHelpers.DotColour(drive));
+        // The handler is attached only while the row is shown, so a rebuilt row lets go of the drive.
+        PropertyChangedEventHandler changed = (_, _) => Dispatcher.Invoke(() => dot.Background = UiHelpers.DotColour(drive));
         var item = new ListBoxItem { Content = row, Tag = drive,
             ContextMenu = Menu(drive) };
+        item.Loaded += (_, _) => { drive.PropertyChanged += changed; dot.Background = UiHelpers.DotColour(drive); };
+        item.Unloaded += (_, _) => drive.PropertyChanged -= changed;
         AutomationProperties.SetName(item, drive.Connection.DisplayName);
         return item;
     }
@@ -384,9 +386,11 @@ public sealed class MainWindow : Window
             // The card collapses when there is no problem, so no empty card is left in the layout.
             problem.Visibility = drive.Problem != null ? Visibility.Visible : Visibility.Collapsed;
         }
-        // Each Detail call adds another handler to the drive, and earlier ones keep updating
-        // controls that are no longer shown.
-        drive.PropertyChanged += (_, _) => Dispatcher.Invoke(UpdateStatus);
+        // Attached only while the pane is shown, so a pane that was replaced lets go of the drive;
+        // shown again, it catches up.
+        PropertyChangedEventHandler changed = (_, _) => Dispatcher.Invoke(UpdateStatus);
+        column.Loaded += (_, _) => { drive.PropertyChanged += changed; UpdateStatus(); };
+        column.Unloaded += (_, _) => drive.PropertyChanged -= changed;
         UpdateStatus();
         column.Children.Add(problem);
 
@@ -510,6 +514,7 @@ public sealed class MainWindow : Window
         async void LoadBuckets()
         {
             List<string> buckets;
+            string? failure = null;
             // The first segment of the root path is taken as the bucket, for example "photos/2024"
             // gives "photos".
             if (root.Length > 0) buckets = new List<string> { root[0] };
@@ -523,13 +528,14 @@ public sealed class MainWindow : Window
                     buckets = listed.GetProperty("list").EnumerateArray()
                         .Select(e => e.GetProperty("Name").GetString()!).ToList();
                 }
-                catch (Exception) { buckets = new List<string>(); }
+                catch (Exception e) { buckets = new List<string>(); failure = e.Message; }
             }
             // The card is already returned before this runs, so the loading text is swapped out in
             // place.
             fields.Children.Remove(loading);
+            // A failed listing says why, rather than that there are no buckets.
             if (buckets.Count == 0)
-                fields.Children.Add(UiHelpers.Text("No buckets found.", 13, false, true, false));
+                fields.Children.Add(UiHelpers.Text(failure ?? "No buckets found.", 13, false, true, true));
             foreach (var bucket in buckets) AddBucketRow(bucket);
         }
         LoadBuckets();
