@@ -927,7 +927,7 @@ public sealed class AddConnectionWindow : Window
         ShowStatus("That didn't work", message, false, null, Warning, Brushes.DarkOrange);
         // Save Anyway reuses the current work token, and it is offered only while a created remote
         // still exists.
-        var abandon = UiHelpers.Action("Save Anyway", () => Save(work!.Token));
+        var abandon = UiHelpers.Action("Save Anyway", () => Run(() => Save(work!.Token)));
         abandon.ToolTip = Localizer.Translate("Keep this connection even though Torvorix couldn't reach it right now");
         abandon.Margin = new Thickness(0);
         footer.Content = UiHelpers.Row(remoteCreated ? abandon : null, UiHelpers.Action("Cancel", Close, false, true),
@@ -954,6 +954,8 @@ public sealed class AddConnectionWindow : Window
         work?.Cancel();
         work = new CancellationTokenSource();
         var cancel = work.Token;
+        // Each attempt may offer every OneDrive drive again.
+        triedDrives.Clear();
 
         // Run turns any failure except cancellation into the failure screen. A cancelled run just
         // ends, because the window is already elsewhere.
@@ -1326,9 +1328,11 @@ public sealed class AddConnectionWindow : Window
         if (finished) return;
         var wasSigningIn = signingIn;
         signingIn = false;
+        // The remote is taken now, on the UI thread: another service chosen before the cleanup
+        // runs gets a new remoteId, which must be neither deleted nor left to this cleanup.
+        var (id, created) = (remoteId, remoteCreated);
+        remoteCreated = false;
         // Cleanup runs off the UI thread so that closing the window never waits on the engine.
-        // RemoveRemote is marshalled back to the dispatcher because it reads and writes
-        // remoteCreated, which the UI thread also uses.
         _ = Task.Run(async () =>
         {
             try
@@ -1336,9 +1340,9 @@ public sealed class AddConnectionWindow : Window
                 // A sign-in held open is a background listener still watching the approval page,
                 // and one whose window just closed must not finish the connection afterwards.
                 if (wasSigningIn) await Engine.Restart();
-                await Dispatcher.InvokeAsync(RemoveRemote).Task.Unwrap();
+                if (created) await Engine.Call("config/delete", new { name = id }, timeoutSeconds: 45);
             }
-            catch (Exception e) { AppPaths.Write($"could not clear {remoteId}: {e.Message}"); }
+            catch (Exception e) { AppPaths.Write($"could not clear {id}: {e.Message}"); }
         });
     }
 
