@@ -23,12 +23,13 @@ internal static class Thumbnails
     private const long LargestSource = 52_428_800;
 
     /// <summary>
-    /// The default profile and named profiles need different CLSIDs, so two running profiles never
-    /// claim the same class.
+    /// Every profile needs its own CLSID, so two running profiles never claim the same class: a
+    /// named profile's is made from its name.
     /// </summary>
     private static Guid Clsid { get; } = AppPaths.Profile == ""
         ? new Guid("8E4B2C5A-6D1F-4F7E-9A3B-2C7D51E0B614")
-        : new Guid("3F91C7D2-0B6A-4C58-8E21-7A4D96C1F305");
+        : new Guid(System.Security.Cryptography.MD5.HashData(
+            System.Text.Encoding.UTF8.GetBytes("3F91C7D2-0B6A-4C58-8E21-7A4D96C1F305" + AppPaths.Profile)));
     private static readonly HashSet<string> Images = new(StringComparer.OrdinalIgnoreCase)
     { ".jpg", ".jpeg", ".jfif", ".png", ".gif", ".bmp", ".tif", ".tiff", ".heic", ".heif", ".webp", ".ico" };
     /// <summary>

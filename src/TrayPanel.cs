@@ -281,7 +281,9 @@ public sealed class TrayPanel : Window
 		Border card;
 		void Labelled()
 		{
-			AutomationProperties.SetName(more, Localizer.Translate(expanded == drive.Connection.Id ? "Hide options" : "Show options"));
+			// The tooltip says the same as the accessible name.
+			more.ToolTip = Localizer.Translate(expanded == drive.Connection.Id ? "Hide options" : "Show options");
+			AutomationProperties.SetName(more, (string)more.ToolTip);
 		}
 		void Tint()
 		{
@@ -290,7 +292,6 @@ public sealed class TrayPanel : Window
 				expanded == drive.Connection.Id ? "SubtleFillColorSecondaryBrush" : "SubtleFillColorTransparentBrush");
 		}
 		Labelled();
-		more.ToolTip = Localizer.Translate("Show options");
 
 		var header = new DockPanel();
 		DockPanel.SetDock(more, Dock.Right);
