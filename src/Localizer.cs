@@ -12,7 +12,8 @@ public static class Localizer
 
     private static Dictionary<string, string> Load()
     {
-        // Override first so a translation can be tried before it's finished.
+        // Override first so a translation can be tried before it's finished. Like the other
+        // TORVORIX_ variables, it is read only in a developer profile.
         var tag = AppPaths.Profile != ""
             ? Environment.GetEnvironmentVariable("TORVORIX_LANGUAGE")
             : null;
