@@ -927,10 +927,10 @@ public sealed class AddConnectionWindow : Window
         ShowStatus("That didn't work", message, false, null, Warning, Brushes.DarkOrange);
         // Save Anyway reuses the current work token, and it is offered only while a created remote
         // still exists.
-        var abandon = UiHelpers.Action("Save Anyway", () => Run(() => Save(work!.Token)));
-        abandon.ToolTip = Localizer.Translate("Keep this connection even though Torvorix couldn't reach it right now");
-        abandon.Margin = new Thickness(0);
-        footer.Content = UiHelpers.Row(remoteCreated ? abandon : null, UiHelpers.Action("Cancel", Close, false, true),
+        var saveAnyway = UiHelpers.Action("Save Anyway", () => Run(() => Save(work!.Token)));
+        saveAnyway.ToolTip = Localizer.Translate("Keep this connection even though Torvorix couldn't reach it right now");
+        saveAnyway.Margin = new Thickness(0);
+        footer.Content = UiHelpers.Row(remoteCreated ? saveAnyway : null, UiHelpers.Action("Cancel", Close, false, true),
             UiHelpers.Action("Edit Details", () =>
             {
                 if (fixFolder && preset.Guide.Stepped)
@@ -983,8 +983,8 @@ public sealed class AddConnectionWindow : Window
             NormalizeHost(configured);
 
             // A browser sign-in is given the page to show once it completes.
-            foreach (var (answer, value) in SignInParameters())
-                configured[answer] = value;
+            foreach (var (field, value) in SignInParameters())
+                configured[field] = value;
 
             Working("Saving connection…");
             var result = await Engine.Call("config/create", new
@@ -1166,7 +1166,7 @@ public sealed class AddConnectionWindow : Window
         var connection = NewConnection();
 
         // Without a region, find the one the buckets are in.
-        if (preset is { Id: "s3" } s3 && !(values.TryGetValue("region", out var region) && region() != ""))
+        if (preset is { Id: "s3" } && !(values.TryGetValue("region", out var region) && region() != ""))
         {
             var failure = await FindAmazonRegion(connection, cancel);
             if (failure != null) { Failed(failure); return; }

@@ -83,7 +83,7 @@ public partial class App : Application
 
         // --action <id> <item> from a shell verb
         var action = Array.IndexOf(e.Args, "--action");
-        (string?, string?) open = action >= 0 && action + 2 < e.Args.Length
+        (string? Id, string? Item) open = action >= 0 && action + 2 < e.Args.Length
             ? (e.Args[action + 1], e.Args[action + 2])
             : default;
 
@@ -98,7 +98,7 @@ public partial class App : Application
         // hand-off fails, signals it to show the manager, then exits.
         if (!first)
         {
-            if (open.Item1 is null || !ShareActions.SendToRunningApp(open.Item1, open.Item2))
+            if (open.Id is null || !ShareActions.SendToRunningApp(open.Id, open.Item))
             {
                 showRequest.Set();
             }
@@ -173,9 +173,9 @@ public partial class App : Application
         // Registered after all saved connections are loaded, so the menu is rebuilt once here and
         // then on every later change to the list.
         DrivesChanged += () => ShareActions.RegisterMenu(drives);
-        if (open.Item1 is not null)
+        if (open.Id is not null)
         {
-            ShareActions.Gather(open.Item1, open.Item2, tray);
+            ShareActions.Gather(open.Id, open.Item, tray);
         }
         else if (!e.Args.Contains("--background") && !e.Args.Contains("-Embedding"))
         {
@@ -196,9 +196,9 @@ public partial class App : Application
         events.Tick += (_, _) => S3Events.Update([.. drives]);
         events.Start();
 
-        var licences = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromHours(1) };
-        licences.Tick += (_, _) => Housekeeping();
-        licences.Start();
+        var housekeeping = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromHours(1) };
+        housekeeping.Tick += (_, _) => Housekeeping();
+        housekeeping.Start();
         // Run once now as well, since the timer's first tick comes only after an hour.
         Housekeeping();
     }

@@ -324,9 +324,9 @@ public sealed class BrowserWindow : Window
     {
         // Folders cannot be downloaded this way; the item does nothing for them.
         if (entry.IsDir) return;
-        var panel = new Microsoft.Win32.SaveFileDialog { FileName = entry.Name };
-        if (panel.ShowDialog(this) != true) return;
-        Perform(Localizer.Translate("Downloading {0}…", entry.Name), () => Download(entry, panel.FileName));
+        var dialog = new Microsoft.Win32.SaveFileDialog { FileName = entry.Name };
+        if (dialog.ShowDialog(this) != true) return;
+        Perform(Localizer.Translate("Downloading {0}…", entry.Name), () => Download(entry, dialog.FileName));
     }
 
     private void NewFolder()
@@ -378,9 +378,9 @@ public sealed class BrowserWindow : Window
     private void UploadFiles()
     {
         if (busy) return;
-        var panel = new Microsoft.Win32.OpenFileDialog { Multiselect = true };
-        if (panel.ShowDialog(this) != true) return;
-        var files = panel.FileNames;
+        var dialog = new Microsoft.Win32.OpenFileDialog { Multiselect = true };
+        if (dialog.ShowDialog(this) != true) return;
+        var files = dialog.FileNames;
         // The comparison ignores case, so "Report.txt" and "report.TXT" both count as replacing an
         // existing file.
         var replacing = files.Where(f => entries.Any(e => e.Name.Equals(Path.GetFileName(f), StringComparison.OrdinalIgnoreCase))).ToList();

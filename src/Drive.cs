@@ -1123,13 +1123,13 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
         // walking the folder does not wait on the engine.
         CF_CALLBACK list = (in CF_CALLBACK_INFO info, in CF_CALLBACK_PARAMETERS _) =>
         {
-            var host = CF_OPERATION_PARAMETERS.Create(new CF_OPERATION_PARAMETERS.TRANSFERPLACEHOLDERS
+            var send = CF_OPERATION_PARAMETERS.Create(new CF_OPERATION_PARAMETERS.TRANSFERPLACEHOLDERS
             {
                 Flags = CF_OPERATION_TRANSFER_PLACEHOLDERS_FLAGS.CF_OPERATION_TRANSFER_PLACEHOLDERS_FLAG_DISABLE_ON_DEMAND_POPULATION,
                 CompletionStatus = NTStatus.STATUS_SUCCESS,
             });
-            var ack = Operation(info, CF_OPERATION_TYPE.CF_OPERATION_TYPE_TRANSFER_PLACEHOLDERS);
-            CfExecute(ref ack, ref host);
+            var op = Operation(info, CF_OPERATION_TYPE.CF_OPERATION_TYPE_TRANSFER_PLACEHOLDERS);
+            CfExecute(ref op, ref send);
         };
         CF_CALLBACK_REGISTRATION[] registration =
         {
@@ -1218,7 +1218,7 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
     {
         var folders = new List<(string Local, string Remote)>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var strange = new List<JsonElement>();
+        var missing = new List<JsonElement>();
         foreach (var item in list)
         {
             var name = item.GetProperty("Name").GetString()!;
@@ -1226,7 +1226,7 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
             var path = Path.Combine(local, name);
             // A name with no local state does not exist yet, so it is created as a placeholder
             // below.
-            if (Native.State(path) is not { } state) { strange.Add(item); continue; }
+            if (Native.State(path) is not { } state) { missing.Add(item); continue; }
             if ((state.Attributes & FileAttributes.Directory) != 0)
             {
                 // Unpopulated and search-only folders are not descended into, so refreshes cover
@@ -1236,7 +1236,7 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
             }
             else if ((state.Reason & ReasonInSync) != 0) Update(path, item);
         }
-        Add(local, remote, strange);
+        Add(local, remote, missing);
 
         // Gone remotely. Local-only names and anything waiting for upload stay.
         foreach (var path in Directory.GetFileSystemEntries(local))

@@ -11,7 +11,7 @@ public static class EditedFiles
     /// Saved and Seen are local write times in UTC; Remote is compared as text to the server
     /// modtime.
     /// </summary>
-    private sealed class File_
+    private sealed class OpenedFile
     {
         public required string Local;
         public required Drive Drive;
@@ -21,7 +21,7 @@ public static class EditedFiles
         public string? Remote;      // modtime of the server object as of last looking there
     }
 
-    private static readonly List<File_> Files = [];
+    private static readonly List<OpenedFile> Files = [];
     private static DispatcherTimer? polling;
 
     public static event Action<string?>? Saving; // wording of the saving, or null when done
@@ -31,7 +31,7 @@ public static class EditedFiles
     {
         // The write time at opening counts as already uploaded, so only later edits are sent.
         var written = File.GetLastWriteTimeUtc(local);
-        Files.Add(new File_ { Local = local, Drive = drive, Path = path, Saved = written, Seen = written, Remote = remote });
+        Files.Add(new OpenedFile { Local = local, Drive = drive, Path = path, Saved = written, Seen = written, Remote = remote });
         if (polling is not null)
         {
             return;
@@ -72,7 +72,7 @@ public static class EditedFiles
         }
     }
 
-    private static async Task Save(File_ file, DateTime written)
+    private static async Task Save(OpenedFile file, DateTime written)
     {
         var name = Path.GetFileName(file.Local);
         // Set before upload so the same write is not sent again by a tick that fires during the

@@ -78,11 +78,10 @@ public sealed class ImportWindow : Window
         System.Windows.Automation.AutomationProperties.SetName(choice, candidate.Name);
         choice.Click += (_, _) => Validate();
 
-        var text = new StackPanel();
-        text.Children.Add(UiHelpers.Text(candidate.Name, 13, bold: true));
-        text.Children.Add(UiHelpers.Text(candidate.Summary, 12, muted: true));
+        var detail = new StackPanel();
+        detail.Children.Add(UiHelpers.Text(candidate.Name, 13, bold: true));
+        detail.Children.Add(UiHelpers.Text(candidate.Summary, 12, muted: true));
 
-        var detail = text;
         // Every row, importable or not, gets a Result line so Run can report per row.
         var row = new Row { Candidate = candidate, Choice = choice, Result = UiHelpers.Text("", 12, muted: true, wrap: true) };
         if (!importable)
@@ -166,7 +165,7 @@ public sealed class ImportWindow : Window
         Validate();
     }
 
-    /// <summary>Create the remote and take the same path EditWindow does for a new one.</summary>
+    /// <summary>Create the remote and take the same path AddConnectionWindow does for a new one.</summary>
     private static async Task Add(ImportCandidate candidate, string secret)
     {
         // Falls back to the first preset for the same backend when the id isn't in the catalog.

@@ -299,8 +299,8 @@ public static class Engine
                           RegexOptions.IgnoreCase))
             return Localizer.Translate("The username or password wasn't accepted.");
         // Keeps only what follows the last "NewFs: " prefix, which is 7 characters long.
-        int colon = message.LastIndexOf("NewFs: ", StringComparison.Ordinal);
-        if (colon >= 0) message = message[(colon + 7)..];
+        int prefix = message.LastIndexOf("NewFs: ", StringComparison.Ordinal);
+        if (prefix >= 0) message = message[(prefix + 7)..];
         return message == "" ? Localizer.Translate("The connection failed.") : message;
     }
 }

@@ -207,7 +207,7 @@ internal static class S3Events
                 if (changed.Count > 0) drive.MarkChanged(changed);
                 // Messages are deleted only after MarkChanged returns. If anything throws first,
                 // they stay in the queue and are received again.
-                await aws.Delete([.. messages.Select(m => m.Item2)], url, region);
+                await aws.Delete([.. messages.Select(m => m.Receipt)], url, region);
             }
         }
     }

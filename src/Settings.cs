@@ -34,17 +34,17 @@ public sealed class Settings
     public Dictionary<string, string[]> S3EventsRegions { get; set; } = new();
     public bool OnboardingComplete { get; set; }
 
-    private static string File_ => Path.Combine(AppPaths.Data, "settings.json");
+    private static string FilePath => Path.Combine(AppPaths.Data, "settings.json");
 
     private static Settings Load()
     {
         // A missing or unreadable file, or malformed JSON, falls back to defaults; a JSON "null"
         // body deserializes to null and is also replaced. Other exceptions propagate out of the
         // static initializer.
-        try { return JsonSerializer.Deserialize<Settings>(System.IO.File.ReadAllText(File_)) ?? new(); }
+        try { return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new(); }
         catch (Exception ex) when (ex is IOException or JsonException) { return new(); }
     }
-    public void Save() => System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(this,
+    public void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(this,
         new JsonSerializerOptions { WriteIndented = true }));
 
     // The package's StartupTask when packaged; a registry Run entry otherwise.

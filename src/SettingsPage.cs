@@ -426,7 +426,7 @@ public sealed class SettingsPage : Grid
                 ? error.Message
                 : Localizer.Translate("{0}\nIn use on: {1}", error.Message,
                     string.Join(", ", error.Activations.Select(a =>
-                        $"{a.Item1} ({a.Item2})")));
+                        $"{a.Name} ({a.Platform})")));
         }
     }
 

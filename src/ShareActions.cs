@@ -222,16 +222,16 @@ public static class ShareActions
         // The drive root always counts as a folder. A path whose stat gives no item counts as a
         // file.
         var isFolder = path == "" || (item is { } i && i.TryGetProperty("IsDir", out var dir) && dir.GetBoolean());
-        var value = item is { } entry && entry.TryGetProperty("ID", out var identifier) ? identifier.GetString() : null;
+        var id = item is { } entry && entry.TryGetProperty("ID", out var identifier) ? identifier.GetString() : null;
         string? url = drive.Connection.Backend switch
         {
             "dropbox" when isFolder => "https://www.dropbox.com/home/" + Encode(full),
             "dropbox" => "https://www.dropbox.com/home/" + Encode(full.Contains('/') ? full[..full.LastIndexOf('/')] : "")
                          + "?preview=" + Uri.EscapeDataString(full[(full.LastIndexOf('/') + 1)..]),
             "drive" when path == "" => "https://drive.google.com/drive/my-drive",
-            "drive" when value != null => "https://drive.google.com/" + (isFolder ? "drive/folders" : "file/d") + "/" + value,
+            "drive" when id != null => "https://drive.google.com/" + (isFolder ? "drive/folders" : "file/d") + "/" + id,
             "box" when path == "" => "https://app.box.com/folder/0",
-            "box" when value != null => "https://app.box.com/" + (isFolder ? "folder" : "file") + "/" + value,
+            "box" when id != null => "https://app.box.com/" + (isFolder ? "folder" : "file") + "/" + id,
             _ => null,
         };
         return url ?? throw new InvalidOperationException(Localizer.Translate("This service didn't say where the file is on the web."));
