@@ -478,8 +478,7 @@ public sealed class AddConnectionWindow : Window
             column.Children.Add(card);
         }
 
-        var scroll = new ScrollViewer { Content = column, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return scroll;
+        return new ScrollViewer { Content = column, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     /// <summary>The control for a field a guide step names, for the step's sentence to sit above.</summary>

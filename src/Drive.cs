@@ -241,7 +241,7 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
 
     // Explorer wants only what was asked for: starting at the byte it names,
     // for exactly as many bytes as it named.
-    private static Vanara.PInvoke.HRESULT Send(CF_OPERATION_INFO op, NTStatus status, nint buffer, long offset, long length)
+    private static HRESULT Send(CF_OPERATION_INFO op, NTStatus status, nint buffer, long offset, long length)
     {
         var send = CF_OPERATION_PARAMETERS.Create(new CF_OPERATION_PARAMETERS.TRANSFERDATA
         {

@@ -181,7 +181,7 @@ public sealed class ImportWindow : Window
         if (candidate.SecretName != null) parameters[candidate.SecretName] = secret;
 
         // A fresh id, so an import never overwrites an existing remote with the same display name.
-        var id = Torvorix.Connection.NewIdentifier();
+        var id = Connection.NewIdentifier();
         try
         {
             await Engine.Call("config/create", new
@@ -194,7 +194,7 @@ public sealed class ImportWindow : Window
             // Runs after every create, whatever the backend.
             await Engine.SetAmazonBucketRegions();
 
-            var connection = new Torvorix.Connection
+            var connection = new Connection
             {
                 Id = id, DisplayName = candidate.Name, PresetId = preset?.Id ?? candidate.PresetId,
                 Backend = candidate.Backend, RootPath = candidate.RootPath, CreatedAt = DateTime.UtcNow,

@@ -17,7 +17,7 @@ public sealed class MainWindow : Window
 {
     static App App => App.Current;
 
-    readonly ListBox list = new() { BorderThickness = new(0), Background = System.Windows.Media.Brushes.Transparent,
+    readonly ListBox list = new() { BorderThickness = new(0), Background = Brushes.Transparent,
         HorizontalContentAlignment = HorizontalAlignment.Stretch };
     readonly ContentControl detail = new();
     Drive? shown;
@@ -240,13 +240,12 @@ public sealed class MainWindow : Window
         var icon = new TextBlock { Text = glyph, FontFamily = UiHelpers.IconFont, FontSize = 22,
             Width = 44 };
         icon.SetResourceReference(TextBlock.ForegroundProperty, SystemColors.AccentColorBrushKey);
-        var box = new DockPanel { Margin = new(0, 0, 0, 14), Children =
+        return new DockPanel { Margin = new(0, 0, 0, 14), Children =
         {
             icon,
             new StackPanel { Children = { UiHelpers.Text(title, 14, true, false, false),
                 UiHelpers.Text(text, 13, false, true, true).Spaced(2) } }
         } };
-        return box;
     }
 
     UIElement Welcome()
@@ -265,9 +264,8 @@ public sealed class MainWindow : Window
         var next = UiHelpers.Action("Get Started", () => Present(FirstConnection()), true, false);
         next.Margin = new(0);
         next.HorizontalAlignment = HorizontalAlignment.Center;
-        var column = new StackPanel { VerticalAlignment = VerticalAlignment.Center,
+        return new StackPanel { VerticalAlignment = VerticalAlignment.Center,
             Children = { mark, title.Spaced(16), features, next, Steps(0) } };
-        return column;
     }
 
     // The empty state doubles as the second screen of onboarding.
@@ -327,7 +325,7 @@ public sealed class MainWindow : Window
         // The name edits in place; Enter and leaving the box both save it.
         var name = new TextBox { Text = drive.Connection.DisplayName, FontSize = 20,
             FontWeight = FontWeights.SemiBold, BorderThickness = new(0),
-            Background = System.Windows.Media.Brushes.Transparent, Padding = new(0) };
+            Background = Brushes.Transparent, Padding = new(0) };
         AutomationProperties.SetName(name, "Name");
         void CommitRename()
         {

@@ -155,11 +155,11 @@ internal static class S3Events
             var queueArn = await aws.SqsQueueArn(url, region);
             var selection = new JsonObject { ["bucket"] = new JsonObject { ["name"] = new JsonArray(names.Select(n => (JsonNode)n).ToArray()) } };
             // The trailing slash keeps a prefix "docs" from also matching keys under "docsx".
-            if (prefix != "") selection["object"] = new JsonObject { ["key"] = new JsonArray((JsonNode)new JsonObject { ["prefix"] = $"{prefix}/" }) };
+            if (prefix != "") selection["object"] = new JsonObject { ["key"] = new JsonArray(new JsonObject { ["prefix"] = $"{prefix}/" }) };
             var pattern = new JsonObject
             {
-                ["source"] = new JsonArray((JsonNode)"aws.s3"),
-                ["detail-type"] = new JsonArray((JsonNode)"Object Created", (JsonNode)"Object Deleted"),
+                ["source"] = new JsonArray("aws.s3"),
+                ["detail-type"] = new JsonArray("Object Created", "Object Deleted"),
                 ["detail"] = selection
             }.ToJsonString();
             // A rule has to be in its buckets' own region, and its target is the region's queue.

@@ -210,12 +210,9 @@ public sealed class SettingsPage : Grid
             "Re-registers every folder with File Explorer. Try this if a " +
             "folder is missing or stuck. Downloaded files are kept."));
         repairRow.Children.Add(heading);
-        // Copies into a fresh array of (string, int) tuples before passing to Picker.
-        var intervals = Intervals
-            .Select(i => (i.Item1, i.Item2)).ToArray();
         var panel = new StackPanel();
         panel.Children.Add(UiHelpers.Group("",
-            Picker("Check servers for changes", intervals, Saved.RefreshMinutes, value =>
+            Picker("Check servers for changes", Intervals, Saved.RefreshMinutes, value =>
             {
                 Saved.RefreshMinutes = value;
                 Saved.Save();
@@ -270,13 +267,12 @@ public sealed class SettingsPage : Grid
         // Read once when the tab is built, so the pickers stay enabled or disabled until the page
         // is rebuilt.
         var paid = Licence.Licensed;
-        var limits = Limits.Select(l => (l.Item1, l.Item2)).ToArray();
         var panel = new StackPanel();
         panel.Children.Add(UiHelpers.Group("",
-            Picker("Upload speed", limits, Saved.UploadLimitKiB, value =>
+            Picker("Upload speed", Limits, Saved.UploadLimitKiB, value =>
                 { Saved.UploadLimitKiB = value; SaveAndApplyLimits(); }, paid),
             UiHelpers.Spaced((FrameworkElement)Picker("Download speed",
-                limits, Saved.DownloadLimitKiB, value =>
+                Limits, Saved.DownloadLimitKiB, value =>
                     { Saved.DownloadLimitKiB = value; SaveAndApplyLimits(); }, paid), 12),
             Note(paid ?
                 "Limit how much of your connection Torvorix uses, e.g. on a " +

@@ -142,7 +142,7 @@ internal static class Thumbnails
         {
             // Drives belongs to the UI thread, so the lookup is marshalled through the dispatcher.
             var drive = Application.Current.Dispatcher.Invoke(() =>
-                ((App)Application.Current).Drives.FirstOrDefault(d => d.Holds(path)));
+                App.Current.Drives.FirstOrDefault(d => d.Holds(path)));
             if (drive != null && drive.IsConnected) return (drive, drive.RemotePath(path));
             await Task.Delay(500);
         }

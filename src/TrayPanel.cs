@@ -270,7 +270,7 @@ public sealed class TrayPanel : Window
 				FontSize = 12,
 				HorizontalAlignment = HorizontalAlignment.Center,
 				VerticalAlignment = VerticalAlignment.Center,
-				RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
+				RenderTransformOrigin = new Point(0.5, 0.5),
 				RenderTransform = new RotateTransform(open ? 90 : 0),
 			},
 			Width = 32,
@@ -345,7 +345,7 @@ public sealed class TrayPanel : Window
 		return card;
 	}
 
-	private System.Windows.FrameworkElement Actions(Drive drive)
+	private FrameworkElement Actions(Drive drive)
 	{
 		// A single row gives equal-width tiles. There are five when mounted and three otherwise,
 		// and titles trim with an ellipsis when they are too wide.
