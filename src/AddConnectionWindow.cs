@@ -1303,11 +1303,11 @@ public sealed class AddConnectionWindow : Window
         if (licensed)
             ShowStatus(Localizer.Translate("{0} is ready", drive.Connection.DisplayName), "You'll find it in File Explorer's " +
                 "sidebar. Files download when you open them.", false, finish,
-                "\uE73E", Brushes.SeaGreen);
+                Tick, Brushes.SeaGreen);
         else
             ShowStatus(Localizer.Translate("{0} is saved", drive.Connection.DisplayName),
                 "The connection works. Open it from Torvorix. Keeping it in File Explorer's sidebar needs a " +
-                "Torvorix licence.", false, finish, "\uE73E", Brushes.SeaGreen);
+                "Torvorix licence.", false, finish, Tick, Brushes.SeaGreen);
         footer.Content = UiHelpers.Row(UiHelpers.Action("Done", Close, true, false));
     }
 

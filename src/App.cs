@@ -392,7 +392,7 @@ public partial class App : Application
         window!.ShowTransfers();
     }
 
-    public void ShowSettings(int tab = 0)
+    public void ShowSettings(int tab = Settings.General)
     {
         ShowMain();
         window!.ShowSettings(tab);

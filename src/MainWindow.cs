@@ -41,7 +41,7 @@ public sealed class MainWindow : Window
         add.Click += (_, _) => Add();
 
         var transfersButton = UiHelpers.Action("Transfers", () => App.ShowTransfers(), false, false);
-        var settingsButton = UiHelpers.Action("Settings", () => App.ShowSettings(0), false, false);
+        var settingsButton = UiHelpers.Action("Settings", () => App.ShowSettings(Settings.General), false, false);
         settingsButton.Margin = transfersButton.Margin = new Thickness(0);
         transfersButton.HorizontalAlignment = settingsButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         transfersButton.Padding = settingsButton.Padding = new Thickness(4, 6, 4, 6);
@@ -395,7 +395,7 @@ public sealed class MainWindow : Window
         // Without a licence the folder stays out of File Explorer's sidebar; says how to get it there.
         if (!Licence.Licensed)
         {
-            var key = UiHelpers.Action("Enter Licence Key", () => App.ShowSettings(1), true, false);
+            var key = UiHelpers.Action("Enter Licence Key", () => App.ShowSettings(Settings.Features), true, false);
             key.Margin = new(0);
             key.IsDefault = false;
             var buy = UiHelpers.Action("Buy a Licence…", () => UiHelpers.Open(Licence.Site + "/#pricing"), false, false);
