@@ -21,7 +21,7 @@ using Orientation = System.Windows.Controls.Orientation;
 
 namespace Torvorix;
 
-/// <summary>Guides someone from choosing a service to a saved connection, on one room.</summary>
+/// <summary>Guides someone from choosing a service to a saved connection, in one window.</summary>
 public sealed class AddConnectionWindow : Window
 {
     private static App App => App.Current;
@@ -877,7 +877,7 @@ public sealed class AddConnectionWindow : Window
         }
     }
 
-    // ---------- the one room ----------
+    // ---------- status screens ----------
 
     /// <summary>Replaces the body with a status message. <paramref name="glyph"/> puts an icon above the
     /// title, tinted with <paramref name="tint"/> or else the accent colour.</summary>

@@ -184,8 +184,7 @@ public partial class App : Application
 
         if (e.Args.Contains("--panel"))
         {
-            // Waits before showing the panel, presumably so the tray icon is in place to anchor
-            // it.
+            // Waits before showing the panel, so the tray icon is in place to anchor it.
             await Task.Delay(TimeSpan.FromSeconds(8));
             TogglePanel();
         }

@@ -355,7 +355,7 @@ public sealed class BrowserWindow : Window
         Perform(Localizer.Translate("Working…"), async () =>
         {
             // Folders move through the drive and files through a single move call that is given
-            // 300.
+            // 300 seconds.
             if (entry.IsDir) await drive.MoveFolder(entry.Path, target);
             else await Engine.Call("operations/movefile", new { srcFs = Connection.Fs, srcRemote = entry.Path, dstFs = Connection.Fs, dstRemote = target }, 300);
             await Load();
