@@ -174,8 +174,8 @@ public sealed class Drive(Connection connection) : INotifyPropertyChanged
             return;
         }
         // The drive is nothing but this connection, so say so rather than showing "Local disk".
-        using (var l = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(LetterKey + @"\DefaultLabel")) l.SetValue("", Connection.DisplayName);
-        using (var i = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(LetterKey + @"\DefaultIcon")) i.SetValue("", Environment.ProcessPath + ",0");
+        using (var label = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(LetterKey + @"\DefaultLabel")) label.SetValue("", Connection.DisplayName);
+        using (var icon = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(LetterKey + @"\DefaultIcon")) icon.SetValue("", Environment.ProcessPath + ",0");
         Native.NotifyShell();
     }
 

@@ -1,8 +1,5 @@
-using System.Windows;
-using Application = System.Windows.Application;
-using Clipboard = System.Windows.Clipboard;
-
 namespace Torvorix;
+
 /// <summary>
 /// An identifier paired with a display title.
 /// </summary>
