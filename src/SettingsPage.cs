@@ -89,22 +89,22 @@ public sealed class SettingsPage : Grid
     private static TextBlock Note(string text) =>
         UiHelpers.Spaced(UiHelpers.Text(text, 12, false, true, true), 6);
 
-    private static UIElement Picker<T>(string title, (string, T)[] options,
+    private static UIElement Picker<T>(string title, (string Label, T Value)[] options,
                                        T current, Action<T> changed,
                                        bool enabled = true)
     {
         var combo = new ComboBox { IsEnabled = enabled, MinWidth = 180 };
         AutomationProperties.SetName(combo, Localizer.Translate(title));
-        foreach (var option in options) combo.Items.Add(Localizer.Translate(option.Item1));
+        foreach (var option in options) combo.Items.Add(Localizer.Translate(option.Label));
         // A current value missing from options selects the first entry instead of leaving the box
         // empty; the saved value is left unchanged until the user picks.
         combo.SelectedIndex = Math.Max(
             0, Array.FindIndex(options, o =>
-                EqualityComparer<T>.Default.Equals(o.Item2, current)));
+                EqualityComparer<T>.Default.Equals(o.Value, current)));
         // Indexes options directly, which holds because the combo items were added in the same
         // order as options.
         combo.SelectionChanged += (_, _) =>
-            changed(options[combo.SelectedIndex].Item2);
+            changed(options[combo.SelectedIndex].Value);
         var row = new DockPanel();
         DockPanel.SetDock(combo, Dock.Right);
         row.Children.Add(combo);
@@ -327,14 +327,14 @@ public sealed class SettingsPage : Grid
         var vendorLinks = new StackPanel { Orientation =
             Orientation.Horizontal };
         // Each path is appended to Licence.Site to form the page address.
-        foreach (var link in new (string, string)[]
+        foreach (var link in new (string Title, string Path)[]
         {
             ("Privacy Policy", "/privacy"), ("Terms", "/terms"),
             ("Help", "/help"),
         })
         {
-            var open = UiHelpers.Action(link.Item1,
-                () => UiHelpers.Open(Licence.Site + link.Item2), false, false);
+            var open = UiHelpers.Action(link.Title,
+                () => UiHelpers.Open(Licence.Site + link.Path), false, false);
             open.Margin = new Thickness(0, 0, 8, 0);
             vendorLinks.Children.Add(open);
         }
