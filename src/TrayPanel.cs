@@ -353,7 +353,7 @@ public sealed class TrayPanel : Window
 
 		void Tile(string glyph, string title, string tip, Action click)
 		{
-			var b = new Button
+			var button = new Button
 			{
 				Content = new StackPanel
 				{
@@ -368,9 +368,9 @@ public sealed class TrayPanel : Window
 				HorizontalContentAlignment = HorizontalAlignment.Center,
 				ToolTip = Localizer.Translate(tip),
 			};
-			AutomationProperties.SetName(b, Localizer.Translate(tip));
-			b.Click += (_, _) => click();
-			row.Children.Add(b);
+			AutomationProperties.SetName(button, Localizer.Translate(tip));
+			button.Click += (_, _) => click();
+			row.Children.Add(button);
 		}
 
 		// Verbs first, and only the ones the connection's state makes possible.
